@@ -87,3 +87,15 @@ public class KonnektorTestleri
         Assert.Equal("eskiSir", KonnektorDurumu.Yukle(yol).Secret);
     }
 }
+
+public class GeriCekilmeTestleri
+{
+    [Fact]
+    public void Ikiye_katlar_30_saniyede_kalir()
+    {
+        var t = TimeSpan.Zero;
+        var dizi = Enumerable.Range(0, 7).Select(_ => (t = GeriCekilme.Sonraki(t)).TotalSeconds).ToArray();
+        Assert.Equal([1, 2, 4, 8, 16, 30, 30], dizi);
+        Assert.InRange(GeriCekilme.Jitterli(t), t, t + TimeSpan.FromSeconds(1));
+    }
+}
