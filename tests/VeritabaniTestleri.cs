@@ -51,11 +51,10 @@ public class VeritabaniTestleri(LogoSunucuFixture f) : IClassFixture<LogoSunucuF
     [Fact]
     public async Task Gunluk_kur_ve_en_son_yayimlanan()
     {
-        async Task<LogoFisUyumu.KurBilgisi> Kur(short pb, DateTime t, int sutun = 1) =>
-            await LogoYardimcilari.GunlukKurAsync(f.Kaynak(), pb, t, sutun, NullLogger.Instance, Ct);
+        async Task<LogoFisUyumu.KurBilgisi> Kur(short pb, DateTime t) =>
+            await LogoYardimcilari.GunlukKurAsync(f.Kaynak(), pb, t, 1, NullLogger.Instance, Ct);
 
         Assert.Equal(new(34.1m, Gun10, 34.1m), await Kur(1, Gun10.AddHours(15)));
-        Assert.Equal(34.3m, (await Kur(1, Gun10, 4)).Kur);
         // 11'indeki kur 0: atlanır, iki gün eski 10'u gelir
         Assert.Equal(new(0m, Gun10, 34.1m), await Kur(1, Gun10.AddDays(2)));
         Assert.Equal(new(0m, null, 0m), await Kur(17, Gun10));

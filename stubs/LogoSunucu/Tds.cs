@@ -94,23 +94,11 @@ public sealed class TdsSunucu : IDisposable
                 deger = uz switch { 0 => null, 1 => v[p], 2 => BinaryPrimitives.ReadInt16LittleEndian(v.AsSpan(p)), 4 => BinaryPrimitives.ReadInt32LittleEndian(v.AsSpan(p)), _ => BinaryPrimitives.ReadInt64LittleEndian(v.AsSpan(p)) };
                 p += uz;
             }
-            else if (tip == 0xE7) // NVARCHAR
+            else if (tip == 0xE7 && U16(v, p) != 0xFFFF) // NVARCHAR (n), nvarchar(max) degil
             {
-                var enCok = U16(v, p); p += 7;
-                if (enCok != 0xFFFF)
-                {
-                    var uz = U16(v, p); p += 2;
-                    deger = uz == 0xFFFF ? null : Encoding.Unicode.GetString(v, p, uz);
-                    if (uz != 0xFFFF) p += uz;
-                }
-                else if (BinaryPrimitives.ReadUInt64LittleEndian(v.AsSpan(p)) == ulong.MaxValue) { p += 8; deger = null; }
-                else
-                {
-                    var m = new MemoryStream(); p += 8;
-                    for (int parca; (parca = BinaryPrimitives.ReadInt32LittleEndian(v.AsSpan(p))) > 0; p += 4 + parca) m.Write(v, p + 4, parca);
-                    p += 4;
-                    deger = Encoding.Unicode.GetString(m.ToArray());
-                }
+                var uz = U16(v, p + 7); p += 9;
+                deger = uz == 0xFFFF ? null : Encoding.Unicode.GetString(v, p, uz);
+                if (uz != 0xFFFF) p += uz;
             }
             else { c.Hata(50000, 16, $"Parametre tipi 0x{tip:X2} desteklenmiyor.").Bitti(0xFE, 2, 0); return; }
             degerler.Add((ad, deger));
