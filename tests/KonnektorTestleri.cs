@@ -41,6 +41,9 @@ public class KonnektorTestleri
         Assert.Equal("ivmlg1.n0nce", KonnektorDurumu.Yukle(Yollar.Durum(d)).PendingPairCode);
 
         KonnektorDurumu.Guncelle(Yollar.Durum(d), k => { k.ConnectorId = "c1"; k.Secret = "s1"; });
+        // servis kilitli dosyayı güncelleyemezse kimliği silmez
+        using (File.Open(Yollar.Durum(d), FileMode.Open, FileAccess.Read, FileShare.None))
+            KonnektorDurumu.Guncelle(Yollar.Durum(d), k => k.SonHata = "x");
         Assert.Equal(3, (await Ortam.Komut("", "eslestir", "ivmlg1.baska")).Kod);
     }
 

@@ -20,10 +20,12 @@ public sealed class KonnektorDurumu {
     public DateTimeOffset? SonHataUtc        { get; set; }
 
     [JsonIgnore] public bool Eslesmis => !string.IsNullOrEmpty(ConnectorId) && !string.IsNullOrEmpty(Secret);
+    private bool okunamadi; // dosya var ama okunamadi: varsayilan onun yerine yazilmaz
 
     // hem GUI hem servis ayni dosyayi yazabilir: okuma-degistirme-yazma
     public static void Guncelle(string yol, Action<KonnektorDurumu> degistir) {
         var d = Yukle(yol);
+        if (d.okunamadi) return; // kilitli / yarim yazilmis dosya: kimligi silmesin, sonraki guncellemede tekrar okunur
         degistir(d);
         d.Kaydet(yol);
     }
@@ -35,14 +37,14 @@ public sealed class KonnektorDurumu {
         try {
             json = File.ReadAllText(yol);
         } catch (IOException) {
-            return new KonnektorDurumu(); // servis ve GUI ayni anda okuma/yazma arasi: varsayilan, sonraki turda tekrar okunur
+            return new KonnektorDurumu { okunamadi = true }; // servis ve GUI ayni anda okuma/yazma arasi: varsayilan, sonraki turda tekrar okunur
         }
         KonnektorDurumu d;
         try {
             d = System.Text.Json.JsonSerializer.Deserialize<KonnektorDurumu>(json, Yollar.Json) ?? new KonnektorDurumu();
         } catch (System.Text.Json.JsonException) {
             // yarim yazilmis / elle bozulmus dosya: baglanti sonsuza kadar durmasin (kimlik yeniden eslestirmeyle kurulur)
-            return new KonnektorDurumu();
+            return new KonnektorDurumu { okunamadi = true };
         }
         // A protected value takes precedence; the plain-text path is tried only when
         // SecretProtected is absent or empty.
