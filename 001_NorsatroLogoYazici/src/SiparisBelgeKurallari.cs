@@ -20,16 +20,16 @@ public static class SiparisBelgeKurallari
     public static void Dogrula(SiparisBelgesi belge)
     {
         if (belge.Surum > BelgeSurumu.Gecerli)
-            throw new LogoYazmaHatasi("LOGO_DOC_VERSION",
+            throw new LogoYazmaHatasi(YazmaHataKodu.Surum,
                 $"Sipariş belgesi sürümü {belge.Surum} bu yazıcıda ({BelgeSurumu.Gecerli}) tanınmıyor; Logo Konnektör güncellenmeli.",
                 kural: false);
         if (belge.Surum < BelgeSurumu.Asgari)
-            throw new LogoYazmaHatasi("LOGO_DOC_VERSION",
+            throw new LogoYazmaHatasi(YazmaHataKodu.Surum,
                 $"Sipariş belgesi sürümü {belge.Surum} artık desteklenmiyor (en az {BelgeSurumu.Asgari}); HelpDesk güncellenmeli.",
                 kural: false);
 
         if (!AnahtarGecerli(belge.Anahtar))
-            throw new LogoYazmaHatasi("LOGO_RULE",
+            throw new LogoYazmaHatasi(YazmaHataKodu.KuralIhlali,
                 "Sipariş belgesi anahtarı GUID biçiminde değil ('" + Kisalt(belge.Anahtar) + "'); belge HelpDesk'in kurucusundan gelmemiş.",
                 kural: false);
 
@@ -38,7 +38,7 @@ public static class SiparisBelgeKurallari
 
         // Exactly 500 lines still pass.
         if (belge.Satirlar.Count > AzamiSatir)
-            throw new LogoYazmaHatasi("LOGO_RULE",
+            throw new LogoYazmaHatasi(YazmaHataKodu.KuralIhlali,
                 $"Tek fişte en fazla {AzamiSatir} kalem gönderilebilir (belgede {belge.Satirlar.Count}). Teklifi dokümanlara bölün.");
     }
 

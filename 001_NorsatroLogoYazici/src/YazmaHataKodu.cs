@@ -1,8 +1,5 @@
 namespace Norsatro.LogoYazici;
 
-/// <summary>
-/// Changing a value here does not change the literal codes Dogrula raises.
-/// </summary>
 public static class YazmaHataKodu
 {
     public const string KuralIhlali = "LOGO_RULE";
