@@ -93,13 +93,13 @@ public static class LogoYardimcilari
             // With no matching row, both rates are 0 and the date is null.
             if (!await rd.ReadAsync(ct)) return new LogoFisUyumu.KurBilgisi(0m, null, 0m);
 
-            var emri = LogoFisUyumu.LogoTarihiCoz(Convert.ToInt32(rd.GetValue(0)));
+            var sonKurTarihi = LogoFisUyumu.LogoTarihiCoz(Convert.ToInt32(rd.GetValue(0)));
             var kur = Convert.ToDecimal(rd.GetValue(1));
             // The effective rate is non-zero only on an exact date match. If the newest row is two
             // days older with rate 32.5, the result is (0, that date, 32.5).
-            return emri == tarih.Date
-                ? new LogoFisUyumu.KurBilgisi(kur, emri, kur)
-                : new LogoFisUyumu.KurBilgisi(0m, emri, kur);
+            return sonKurTarihi == tarih.Date
+                ? new LogoFisUyumu.KurBilgisi(kur, sonKurTarihi, kur)
+                : new LogoFisUyumu.KurBilgisi(0m, sonKurTarihi, kur);
         }
         catch (InvalidOperationException)
         {
