@@ -190,12 +190,12 @@ public static class KurulumKomutlari {
         return string.IsNullOrWhiteSpace(g) ? (varsayilan ?? "") : g.Trim();
     }
     private static string? Bosla(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
-    private static int Sayi(string etiket, int varsayilan, int en, int enCok) {
+    private static int Sayi(string etiket, int varsayilan, int enAz, int enCok) {
         while (true) {
             // Asks again until the value parses and lies in the inclusive range, for example 1–999
             // for the firm number.
-            if (int.TryParse(Sor(etiket, varsayilan.ToString()), out var n) && n >= en && n <= enCok) return n;
-            Console.WriteLine($"  {en}–{enCok} arası bir sayı girin.");
+            if (int.TryParse(Sor(etiket, varsayilan.ToString()), out var n) && n >= enAz && n <= enCok) return n;
+            Console.WriteLine($"  {enAz}–{enCok} arası bir sayı girin.");
         }
     }
     private static bool EvetHayir(string etiket, bool varsayilan) {
